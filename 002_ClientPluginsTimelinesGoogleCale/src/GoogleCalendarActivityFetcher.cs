@@ -1,0 +1,43 @@
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Time;
+using System.Linq;
+using Finkit.ManicTime.Common;
+using System.Collections.Generic;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    public class GoogleCalendarActivityFetcher : IActivityFetcher
+    {
+        private readonly ITimelineEntityFactory timelineEntityFactory;
+        private readonly GoogleCalendarImporter googleCalendarImporter;
+        private readonly GlobalAppSettings globalAppSettings;
+
+        public GoogleCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter, GlobalAppSettings globalAppSettings)
+        {
+            this.timelineEntityFactory = timelineEntityFactory;
+            this.googleCalendarImporter = googleCalendarImporter;
+            this.globalAppSettings = globalAppSettings;
+        }
+
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
+        {
+            DayStartShift dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+            for (int date = endDate; date >= startDate; date--)
+            {
+                foreach (Activity activity in googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift)).OrderByDescending(a => a.EndTime))
+                {
+                    yield return activity;
+                }
+            }
+        }
+    }
+}

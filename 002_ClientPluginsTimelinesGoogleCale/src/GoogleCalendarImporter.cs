@@ -1,0 +1,102 @@
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
+using ManicTime.GoogleCalendar;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarImporter
+{
+    private readonly GoogleCalendarService _googleCalendarService;
+    private readonly GlobalAppSettings _globalAppSettings;
+
+    public GoogleCalendarImporter(
+        GoogleCalendarService googleCalendarService,
+        GlobalAppSettings globalAppSettings)
+    {
+        _googleCalendarService = googleCalendarService;
+        _globalAppSettings = globalAppSettings;
+    }
+
+    public Activity[] GetEvents(
+        string timelineKey,
+        Func<Group> createGroup,
+        Func<Activity> createActivity,
+        string[] calendarIds,
+        DateTime from,
+        DateTime to)
+    {
+        var calendarEventGroups = _googleCalendarService
+            .GetCalendarEvents(timelineKey, from, to, calendarIds)
+            .Result;
+
+        var calendarGroups = calendarEventGroups.SelectMany(
+            a =>
+            {
+                var dayStartShift = _globalAppSettings
+                    .GetSnapshot()
+                    .GetDayStartShift();
+
+                var group = createGroup();
+                group.Color = a.Color;
+                group.SourceId = a.Id;
+                group.DisplayKey = group.DisplayName;
+                group.DisplayName = a.Title;
+
+                return a.CalendarEvents
+                   .Where(
+                        d => !d.IsAllDay ||
+                             (d.StartTime.DateTime.FromUnshiftedDateTime() <=
+                              from.AsStartDate(dayStartShift) &&
+                              d.EndTime.DateTime.FromUnshiftedDateTime() >=
+                              to.AsStartDate(dayStartShift)))
+                   .Select(
+                        c =>
+                        {
+                            var activityTitle = "";
+
+                            var activity = createActivity();
+                            activity.SourceId =
+                                $"{group.SourceId}_{c.Id}";
+                            activity.DisplayName = c.Summary +
+                                                   (!string.IsNullOrEmpty(c.Location)
+                                                       ? $" ({c.Location})"
+                                                       : "");
+
+
+                            activity.Group = group;
+                            activityTitle = c.Description;
+
+                            activity.DetailsDescription =
+                                activity.DisplayName.GetPluginDetailsDescription(activityTitle);
+                            activity.TooltipDescription
+                                = activity.DisplayName.GetPluginTooltipDescription(activityTitle);
+
+                            if (c.IsAllDay)
+                            {
+                                activity.StartTime = from;
+                                activity.EndTime = to;
+                                activity.IsActive = false;
+                            }
+                            else
+                            {
+                                activity.StartTime = @from > c.StartTime.DateTime
+                                    ? from
+                                    : c.StartTime.DateTime;
+
+                                activity.EndTime = to < c.EndTime.DateTime
+                                    ? to
+                                    : c.EndTime.DateTime;
+                            }
+
+                            return activity;
+                        });
+            });
+
+        return calendarGroups.ToArray();
+    }
+}

@@ -1,0 +1,23 @@
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using System;
+
+namespace Plugins.Socket
+{
+	[ApplicationStatusProvider(ApplicationStatusPriority = ApplicationStatusPriority.AboveGlobalInputDetection)]
+	public class SocketStatusProvider : IApplicationStatusProvider
+	{
+		public ApplicationStatus? GetApplicationStatus(ActiveProcess process, IntPtr windowHandle)
+		{
+			bool? documentInfo = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
+			if (documentInfo != null)
+			{
+				return documentInfo == true ? ApplicationStatus.IncognitoBrowser : ApplicationStatus.Active;
+			}
+			else
+			{
+				return null;
+			}
+		}
+	}
+}
