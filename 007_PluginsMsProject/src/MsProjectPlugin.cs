@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Finkit.ManicTime.Common.Win32.COM;
+using Finkit.ManicTime.Shared.Logging;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
@@ -26,6 +28,33 @@ namespace Plugins.MsProject
 		protected override bool CheckForProcess(ApplicationInfo application)
 		{
 			return string.Equals(application.ProcessName, "WinProj", System.StringComparison.CurrentCultureIgnoreCase);
+		}
+
+		protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+		{
+			try
+			{
+				DocumentInfo document = GetProjectApplication();
+				_documentCache[application.ProcessName] = document;
+				return document;
+			}
+			catch (System.Exception ex) when (GetComErrorCode(ex) == RpcCantTransmitCall)
+			{
+				// Project is busy: answer the last known document
+				return _documentCache.GetValueOrDefault(application.ProcessName);
+			}
+			catch (System.Exception ex)
+			{
+				ApplicationLog.WriteInfo($"Project document not available: {ex.Message}");
+				_documentCache.Remove(application.ProcessName);
+				return null;
+			}
+		}
+
+		private static uint? GetComErrorCode(System.Exception ex)
+		{
+			var comException = ex as COMException ?? (ex as TargetInvocationException)?.InnerException as COMException;
+			return comException == null ? null : unchecked((uint)comException.ErrorCode);
 		}
 
 		DocumentInfo GetProjectApplication()
