@@ -2,6 +2,7 @@
 // host does, so that the example host and the tests join the plug-ins as the host would.
 using System.IO;
 using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
@@ -19,7 +20,11 @@ public sealed class PluginLoader : IDisposable
     public PluginLoader(string dataDir)
     {
         DataDir = Directory.CreateDirectory(dataDir).FullName;
+        Settings = new GlobalAppSettings(DataDir);
+        _hostServices.AddSingleton(Settings);
     }
+
+    public GlobalAppSettings Settings { get; }
 
     public string DataDir { get; }
 
