@@ -24,6 +24,10 @@ while ((line = Console.ReadLine()) != null)
             case "document" when words.Length >= 4:
                 Document(words[1], ParseOptional(words[2]), ParseOptional(words[3]), string.Join(' ', words.Skip(4)));
                 break;
+            case "setting" when words.Length == 3:
+                host.Settings.Set(words[1], words[2]);
+                Console.WriteLine($"setting: {words[1]}={words[2]}");
+                break;
             default:
                 Console.WriteLine($"unknown command: {line}");
                 break;

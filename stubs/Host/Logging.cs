@@ -5,6 +5,8 @@ public static class ApplicationLog
 {
     public static void WriteInfo(string message) => Console.Error.WriteLine($"INFO {message}");
 
+    public static void WriteInfo(string message, string detail) => WriteInfo($"{message}: {detail}");
+
     public static void WriteError(string message) => Console.Error.WriteLine($"ERROR {message}");
 
     public static void WriteError(Exception exception) => WriteError(exception.ToString());
