@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Client.Main.Logic;
@@ -142,5 +144,38 @@ public class Office365CalendarService(
 
         timeline.Timestamp = timelineFromClient.Timestamp;
         timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
+    }
+
+    /// <summary>
+    /// Get the events of the calendars that the timeline's config selects (the default calendar when none)
+    /// from given interval.
+    /// </summary>
+    /// <param name="config">The timeline's properties as JSON (SelectedCalendars).</param>
+    /// <param name="credentials">The credentials to call with.</param>
+    /// <param name="fromUtc">The start of time interval.</param>
+    /// <param name="toUtc">The end of time interval.</param>
+    /// <returns>The events of the selected calendars.</returns>
+    public async Task<CalendarAppointment[]> GetCalendarAppointmentsAsync(string config, Office365Credentials credentials, DateTime fromUtc, DateTime toUtc)
+    {
+        await AuthenticateIfNeeded(CancellationToken.None, null).ConfigureAwait(false);
+        var calendars = await _dataAccessApi.GetCalendars(credentials.AccessToken).ConfigureAwait(false);
+
+        var selectedCalendarIds = JsonNode.Parse(config)?["SelectedCalendars"]?.Deserialize<string[]>();
+        var selectedCalendars = !EnumerableHelper.IsNullOrEmpty(selectedCalendarIds)
+            ? calendars.Where(c => selectedCalendarIds!.Contains(c.Id))
+            : calendars.Where(c => c.IsDefault);
+
+        var appointments = new List<CalendarAppointment>();
+        foreach (var calendar in selectedCalendars)
+        {
+            await foreach (var item in _dataAccessApi
+                .GetCalendarItemsForCalendar(credentials.AccessToken, calendar.Id, fromUtc, toUtc)
+                .ConfigureAwait(false))
+            {
+                appointments.Add(new CalendarAppointment(item));
+            }
+        }
+
+        return appointments.ToArray();
     }
 }

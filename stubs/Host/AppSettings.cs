@@ -7,6 +7,7 @@ namespace Finkit.ManicTime.Shared.AppSettings;
 public static class AppSettingsKeys
 {
     public const string JumpListSettings = nameof(JumpListSettings);
+    public const string DayStartShiftStartTime = nameof(DayStartShiftStartTime);
 }
 
 public interface IGlobalAppSettingsSnapshot
@@ -20,6 +21,9 @@ public class GlobalAppSettings(string dataDir)
 {
     private readonly Dictionary<string, string> _values = new();
     private event Action<IGlobalAppSettingsSnapshot> Changed;
+
+    /// <summary>The calendar settings: the day-start shift (the time of day at which a day starts).</summary>
+    public CalendarSettings Calendar => new(GetSnapshot().Get<TimeSpan>(AppSettingsKeys.DayStartShiftStartTime));
 
     public IGlobalAppSettingsSnapshot GetSnapshot()
     {
@@ -59,3 +63,5 @@ public class GlobalAppSettings(string dataDir)
         public string DataDir() => dataDir;
     }
 }
+
+public record CalendarSettings(TimeSpan DayStartShiftStartTime);

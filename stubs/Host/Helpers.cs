@@ -5,4 +5,6 @@ public static class StringExtensions
 {
     public static bool IsAnyOfIgnoringCase(this string value, IEnumerable<string> candidates) =>
         candidates.Any(candidate => string.Equals(value, candidate, StringComparison.OrdinalIgnoreCase));
+
+    public static bool IsNullOrEmpty(this string value) => string.IsNullOrEmpty(value);
 }

@@ -22,9 +22,13 @@ public sealed class PluginLoader : IDisposable
         DataDir = Directory.CreateDirectory(dataDir).FullName;
         Settings = new GlobalAppSettings(DataDir);
         _hostServices.AddSingleton(Settings);
+        Timelines.AddHostServices(_hostServices);
     }
 
     public GlobalAppSettings Settings { get; }
+
+    /// <summary>What the plug-ins registered: timeline and source types, loaders, fetchers, wizards.</summary>
+    public TimelineRegistry Timelines { get; } = new();
 
     public string DataDir { get; }
 

@@ -269,8 +269,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             ExchangeCalendarTimeline timeline;
             if (this.State.EditedTimeline == null)
             {
-                timeline = (ExchangeCalendarTimeline)this.timelineFactory.Create(ExchangeCalendarProvider.PluginId, ExchangeCalendarProvider.PluginId);
-                timeline.SourceTypeName = ExchangeCalendarProvider.PluginId;
+                timeline = (ExchangeCalendarTimeline)this.timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
+                timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
             }
             else
             {

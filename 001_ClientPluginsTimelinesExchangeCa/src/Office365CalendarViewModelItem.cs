@@ -1,0 +1,26 @@
+using System.ComponentModel;
+using System.Windows.Media;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+/// <summary>A calendar in the wizard's list: checked when the timeline shows it.</summary>
+public class Office365CalendarViewModelItem : INotifyPropertyChanged
+{
+    private bool isChecked;
+
+    public event PropertyChangedEventHandler PropertyChanged;
+
+    public string Id { get; set; }
+    public string Name { get; set; }
+    public Color CalendarColor { get; set; }
+
+    public bool IsChecked
+    {
+        get => isChecked;
+        set
+        {
+            isChecked = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsChecked)));
+        }
+    }
+}
