@@ -8,9 +8,15 @@ public class Office365CalendarData
     public string Id { get; set; }
     public string Name { get; set; }
 
-    /// <summary>The calendar's colour as "#RRGGBB".</summary>
+    /// <summary>The calendar's colour as "#RRGGBB"; null when it has none (Graph's empty hexColor).</summary>
     [JsonPropertyName("hexColor")]
-    public string Color { get; set; }
+    public string Color
+    {
+        get => color;
+        set => color = string.IsNullOrEmpty(value) ? null : value;
+    }
+
+    private string color;
 
     [JsonPropertyName("isDefaultCalendar")]
     public bool IsDefault { get; set; }
