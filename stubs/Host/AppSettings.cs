@@ -1,6 +1,7 @@
 // Stand-in for the host application's settings (not the real host): named values, read through
 // snapshots, with subscribers told of each change.
 using System.ComponentModel;
+using Finkit.ManicTime.Shared.Time;
 
 namespace Finkit.ManicTime.Shared.AppSettings;
 
@@ -15,6 +16,8 @@ public interface IGlobalAppSettingsSnapshot
     T Get<T>(string name);
 
     string DataDir();
+
+    DayStartShift GetDayStartShift();
 }
 
 public class GlobalAppSettings(string dataDir)
@@ -24,6 +27,9 @@ public class GlobalAppSettings(string dataDir)
 
     /// <summary>The calendar settings: the day-start shift (the time of day at which a day starts).</summary>
     public CalendarSettings Calendar => new(GetSnapshot().Get<TimeSpan>(AppSettingsKeys.DayStartShiftStartTime));
+
+    /// <summary>The stand-in keeps one set of settings: <paramref name="scope"/> and <paramref name="reload"/> change nothing.</summary>
+    public IGlobalAppSettingsSnapshot GetSnapshot(object scope, bool reload) => GetSnapshot();
 
     public IGlobalAppSettingsSnapshot GetSnapshot()
     {
@@ -61,6 +67,8 @@ public class GlobalAppSettings(string dataDir)
             values.TryGetValue(name, out var value) ? (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(value)! : default!;
 
         public string DataDir() => dataDir;
+
+        public DayStartShift GetDayStartShift() => new(Get<TimeSpan>(AppSettingsKeys.DayStartShiftStartTime));
     }
 }
 

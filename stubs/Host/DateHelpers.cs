@@ -4,8 +4,13 @@ using System.Globalization;
 
 namespace Finkit.ManicTime.Shared.Time
 {
-    public class DayStartShift
+    /// <summary>The day-start shift: the time of day at which a day starts.</summary>
+    public class DayStartShift(TimeSpan startTime)
     {
+        public TimeSpan StartTime { get; } = startTime;
+
+        public static implicit operator TimeSpan(DayStartShift shift) => shift.StartTime;
+
         /// <summary>From the start of the first day to the end of the last day, in local clock time.</summary>
         public static (DateTimeOffset From, DateTimeOffset To) GetClockShiftedStartEndInterval(int startDate, int endDate, TimeSpan dayStartTime) =>
             (new DateTimeOffset(DateOnly.FromDayNumber(startDate).ToDateTime(TimeOnly.MinValue) + dayStartTime),
@@ -30,6 +35,23 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
     {
         /// <summary>A clock time as the time of its day-start-shifted day (a day start reads as midnight).</summary>
         public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
+    }
+
+    /// <summary>Days (numbered as DateOnly.DayNumber) and their bounds under the day-start shift.</summary>
+    public static class WindowsDayStartShiftHelper
+    {
+        /// <summary>The start of the day, in local clock time.</summary>
+        public static DateTime AsStartDateTime(this int date, TimeSpan dayStartShift) =>
+            DateOnly.FromDayNumber(date).ToDateTime(TimeOnly.MinValue) + dayStartShift;
+
+        /// <summary>The end of the day (the start of the next one), in local clock time.</summary>
+        public static DateTime AsEndDateTime(this int date, TimeSpan dayStartShift) => AsStartDateTime(date + 1, dayStartShift);
+
+        /// <summary>The date of the shifted day that <paramref name="time"/> lies in.</summary>
+        public static DateTime AsStartDate(this DateTime time, TimeSpan dayStartShift) => (time - dayStartShift).Date;
+
+        /// <summary>The date of an unshifted (calendar) time, such as an all-day event's start.</summary>
+        public static DateTime FromUnshiftedDateTime(this DateTime time) => time.Date;
     }
 }
 
