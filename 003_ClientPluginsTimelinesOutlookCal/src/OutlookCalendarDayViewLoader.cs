@@ -6,8 +6,6 @@ using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.Logs;
-using Finkit.ManicTime.Plugins.Rules;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.DayStartShifting;

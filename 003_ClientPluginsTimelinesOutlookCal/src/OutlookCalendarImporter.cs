@@ -4,16 +4,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Media;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Win32.COM;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Win32.COM;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -190,8 +190,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
                 else
                 {
-                    dynamic recipient = outlook.GetType().InvokeMember("CreateRecipient", BindingFlags.InvokeMethod, null, outlook, new object[] {outlookCalendar.OutlookCalendarId});
-                    calendarFolder = mapiNamespace.GetType().InvokeMember("GetSharedDefaultFolder", BindingFlags.InvokeMethod, null, mapiNamespace, new object[] { recipient, 9 });
+                    calendarFolder = mapiNamespace.GetType().InvokeMember("GetFolderFromID", BindingFlags.InvokeMethod, null, mapiNamespace, new object[] { outlookCalendar.OutlookCalendarId });
                 }
 
                 dynamic calendarItems =

@@ -1,0 +1,67 @@
+using ClientPlugins.Timelines.OutlookCalendar;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+
+namespace PluginTests;
+
+public class OutlookCalendarTests
+{
+    private const string TypeName = OutlookCalendarPlugin.TimelineTypeName;
+
+    [Fact]
+    public void PluginStartRegistersTimelineSourceLoaderWizardAndFetcher()
+    {
+        using var host = TestHost.Load(typeof(OutlookCalendarPlugin).Assembly);
+        var registry = host.Timelines;
+
+        Assert.True(registry.TimelineTypes[TypeName].AllowMultipleInstances);
+        var timeline = Assert.IsType<OutlookCalendarTimeline>(registry.Create(TypeName, TypeName));
+        Assert.Equal("ManicTime.Plugin.OutlookCalendar.Name", timeline.DisplayName);
+        Assert.Equal("ManicTime.Plugin.OutlookCalendar.Name", registry.SourceTypes[OutlookCalendarPlugin.SourceTypeName].Name);
+        Assert.IsType<OutlookCalendarDayViewLoader>(registry.DayViewLoaders[TypeName]);
+        Assert.IsType<OutlookCalendarActivityFetcher>(registry.ActivityFetchers[TypeName]);
+        Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(registry.AddTimelineViewModelFactories[TypeName]());
+    }
+
+    [Fact]
+    public void DayViewReportsThatOutlookCannotBeReachedThroughItsCallback()
+    {
+        using var host = TestHost.Load(typeof(OutlookCalendarPlugin).Assembly);
+        var timeline = (OutlookCalendarTimeline)host.Timelines.Create(TypeName, TypeName);
+        timeline.OutlookCalendars = [new OutlookCalendar { Name = "Calendar", OutlookCalendarId = "00AB" }];
+        var loaded = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
+
+        host.Timelines.DayViewLoaders[TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
+            new DateTime(2026, 5, 11), new DateTime(2026, 5, 12), (results, error) => loaded.SetResult((results, error)));
+
+        var (results, error) = loaded.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result;
+        Assert.Null(results[timeline]);
+        Assert.NotNull(error);
+    }
+
+    private static Group Group(string name) => new() { DisplayName = name };
+
+    [Fact]
+    public void GetGroupTakesThePrimaryCategoryElseTheDefaultGroup()
+    {
+        var groups = new OutlookGroups { Group("Work"), Group("Home") };
+        Assert.Equal("Default group isn't set.", Assert.Throws<Exception>(() => groups.GetGroup("Work")).Message);
+
+        groups.SetDefaultGroup(Group("Calendar"));
+        groups.SetDefaultGroup(Group("Other calendar"));
+
+        Assert.Equal("Home", groups.GetGroup(" Home ; Work").DisplayName);
+        Assert.Equal("Other calendar", groups.GetGroup("").DisplayName);
+        Assert.Equal("Other calendar", groups.GetGroup("Travel; Work").DisplayName);
+        Assert.DoesNotContain(groups, g => g.DisplayName == "Calendar");
+    }
+
+    [Fact]
+    public void MapOutlookColorToColorKnowsTheOutlookCategoryColours()
+    {
+        Assert.Equal(0x99CC34, OutlookGroups.MapOutlookColorToColor(18));
+        Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(26));
+    }
+}
