@@ -158,6 +158,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         continue;
                     }
                 }
+                else if (exchangeActivity.End.ToClockLocalTime() <= from || exchangeActivity.Start.ToClockLocalTime() >= to)
+                {
+                    continue;
+                }
                 
                 var newActivity = getNewActivity.Invoke();
                 newActivity.SourceId = exchangeActivity.ItemId.Id;

@@ -7,9 +7,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
     public class ExchangeCalendarService
     {
+        public const string EwsUrlVariable = "EXCHANGE_EWS_URL";
+
         public static IEnumerable<Exchange365WS.CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            var url = "http://mail.oblatix.com:80/EWS/Exchange.asmx";
+            var url = Environment.GetEnvironmentVariable(EwsUrlVariable) ?? "http://mail.oblatix.com:80/EWS/Exchange.asmx";
             var httpbinding = new BasicHttpBinding();
             httpbinding.Security.Mode = BasicHttpSecurityMode.Transport;
             httpbinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
