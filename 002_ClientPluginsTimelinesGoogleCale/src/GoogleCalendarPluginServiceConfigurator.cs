@@ -4,6 +4,7 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using ManicTime.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
@@ -25,5 +26,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

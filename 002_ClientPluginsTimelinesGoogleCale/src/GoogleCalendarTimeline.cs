@@ -1,5 +1,4 @@
 using System;
-using Finkit.ManicTime.Client.Main.Modules.Timelines;
 using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -15,6 +14,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             get => GetPropertyValueOrDefault<string[]>("CalendarsToShow");
             set => Properties["CalendarsToShow"] = value;
+        }
+        public string TimelineKey
+        {
+            get => GetPropertyValueOrDefault<string>("TimelineKey");
+            set => Properties["TimelineKey"] = value;
         }
         public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName) : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
         {

@@ -125,6 +125,7 @@ void Print(IEnumerable<Activity> activities)
         Console.WriteLine($"{activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm} {activity.DisplayName ?? activity.Title}"
             + (activity.Topic == null ? "" : $" | topic: {activity.Topic}")
             + (activity.Group == null ? "" : $" | group: {activity.Group.DisplayName} #{activity.Group.Color:X6}")
+            + (activity.DetailsDescription == null || activity.DetailsDescription == activity.DisplayName ? "" : $" | details: {activity.DetailsDescription.ReplaceLineEndings(" / ")}")
             + (activity.IsActive ? "" : " | inactive"));
     }
     Console.WriteLine($"{count} activities");

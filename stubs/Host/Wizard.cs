@@ -35,6 +35,7 @@ namespace Finkit.ManicTime.Client.Views
         public string Name { get; set; }
         public string HelpTopic { get; set; }
         public TState State { get; set; }
+        public Window WindowHost { get; set; }
         public bool IsRefreshing { get; set; }
         public bool ShowCancelButton { get; set; }
         public abstract bool IsLastPage { get; }
@@ -73,6 +74,9 @@ namespace Finkit.ManicTime.Client.Main.Views
     {
         public static void ShowMessage(Window owner, string title, string text, MessageButtons buttons) =>
             MessageBox.Show(owner, text, title, buttons == MessageButtons.Ok ? MessageBoxButton.OK : MessageBoxButton.OKCancel);
+
+        public static void ShowError(Window owner, Exception error) =>
+            MessageBox.Show(owner, error.Message, error.GetType().Name, MessageBoxButton.OK, MessageBoxImage.Error);
     }
 }
 
@@ -118,5 +122,6 @@ namespace Finkit.ManicTime.Common
     {
         public const string HelpAddExchangeTimeline = nameof(HelpAddExchangeTimeline);
         public const string AuthenticationIssues = nameof(AuthenticationIssues);
+        public const string HelpAddGoogleTimeline = nameof(HelpAddGoogleTimeline);
     }
 }

@@ -9,5 +9,6 @@ var app = builder.Build();
 var data = JsonNode.Parse(File.ReadAllText(args[1]))!;
 
 app.MapGraph(data["graph"]);
+app.MapGoogle(data["google"]);
 
 app.Run();

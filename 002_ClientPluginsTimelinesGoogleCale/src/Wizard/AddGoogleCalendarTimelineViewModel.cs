@@ -10,6 +10,7 @@ using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
+using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
@@ -282,10 +283,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 if (_credential == null)
                     return false;
                 googleCalendarTimeline = (GoogleCalendarTimeline)_timelineFactory.Create(
-                    "MTGCalendar",
+                    GoogleCalendarPlugin.TimelineTypeName,
                     "Google");
                 googleCalendarTimeline.TimelineKey = _timelineKey;
-                googleCalendarTimeline.SourceTypeName = "MTGCalendar";
+                googleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 googleCalendarTimeline.SourceAddress = "";
             }
             else
