@@ -92,7 +92,6 @@ public class GoogleCalendarService
         return new CalendarService(new BaseClientService.Initializer
         {
             HttpClientInitializer = new UserCredential(flow, timelineKey, token),
-            ApplicationName = "ManicTime",
             BaseUri = Environment.GetEnvironmentVariable(CalendarUrlVariable) ?? "https://www.googleapis.com/calendar/v3/"
         });
     }
