@@ -11,5 +11,6 @@ var data = JsonNode.Parse(File.ReadAllText(args[1]))!;
 
 app.MapGraph(data["graph"]);
 app.MapEws(data["ews"]);
+app.MapGoogle(data["google"]);
 
 app.Run();
