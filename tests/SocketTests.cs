@@ -48,7 +48,7 @@ public class SocketTests(SocketHostFixture fixture)
         {
             await Task.Delay(50);
         }
-        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+        await client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
     }
 
     [Fact]
