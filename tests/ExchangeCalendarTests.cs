@@ -30,14 +30,6 @@ public class ExchangeCalendarTests : IClassFixture<StubServerFixture>
         return timeline;
     }
 
-    private static (DayViewLoadResult Result, Exception Error) DayView(PluginLoader host, Timeline timeline, DateTime day)
-    {
-        var loaded = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
-        host.Timelines.DayViewLoaders[TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, day, day.AddDays(1),
-            (results, error) => loaded.SetResult((results[timeline], error)));
-        return loaded.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result;
-    }
-
     private static Activity[] Import(PluginLoader host, ExchangeCalendarTimeline timeline, DateTime from, DateTime to) =>
         ExchangeCalendarImporter.GetEvents(timeline, () => host.Timelines.Create<Group>(timeline), () => host.Timelines.Create<Activity>(timeline),
             from, to, host.GetServices<Office365CalendarService>().Single(), password => password, TimeSpan.Zero);
@@ -68,7 +60,7 @@ public class ExchangeCalendarTests : IClassFixture<StubServerFixture>
     {
         using var host = TestHost.Load(typeof(ExchangeCalendarPlugin).Assembly);
 
-        var (result, error) = DayView(host, Timeline(host, "test-token", "main", "side"), Local(11, 12).Date);
+        var (result, error) = TestHost.DayView(host, Timeline(host, "test-token", "main", "side"), Local(11, 12).Date);
 
         Assert.Null(error);
         var activities = result.Activities;
@@ -85,7 +77,7 @@ public class ExchangeCalendarTests : IClassFixture<StubServerFixture>
     {
         using var host = TestHost.Load(typeof(ExchangeCalendarPlugin).Assembly);
 
-        var (result, error) = DayView(host, Timeline(host, "wrong-token", "main"), Local(11, 12).Date);
+        var (result, error) = TestHost.DayView(host, Timeline(host, "wrong-token", "main"), Local(11, 12).Date);
 
         Assert.Null(result);
         Assert.Contains("401", error.GetBaseException().Message);

@@ -36,14 +36,6 @@ public class GoogleCalendarTests : IClassFixture<StubServerFixture>
         return timeline;
     }
 
-    private static (DayViewLoadResult Result, Exception Error) DayView(PluginLoader host, Timeline timeline, DateTime day)
-    {
-        var loaded = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
-        host.Timelines.DayViewLoaders[TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, day, day.AddDays(1),
-            (results, error) => loaded.SetResult((results[timeline], error)));
-        return loaded.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result;
-    }
-
     private static DateTime May(int day, int hour = 0, int minute = 0) => new(2026, 5, day, hour, minute, 0);
 
     [Fact]
@@ -66,7 +58,7 @@ public class GoogleCalendarTests : IClassFixture<StubServerFixture>
     {
         using var host = TestHost.Load(typeof(GoogleCalendarPlugin).Assembly);
 
-        var (result, error) = DayView(host, Timeline(host, "test-token", "main@example.com", "side"), May(11));
+        var (result, error) = TestHost.DayView(host, Timeline(host, "test-token", "main@example.com", "side"), May(11));
 
         Assert.Null(error);
         Assert.Equal(
@@ -88,7 +80,7 @@ public class GoogleCalendarTests : IClassFixture<StubServerFixture>
     {
         using var host = TestHost.Load(typeof(GoogleCalendarPlugin).Assembly);
 
-        var (result, error) = DayView(host, Timeline(host, null, "main@example.com"), May(11));
+        var (result, error) = TestHost.DayView(host, Timeline(host, null, "main@example.com"), May(11));
 
         Assert.Null(result);
         Assert.Contains("not authorized", error.GetBaseException().Message);

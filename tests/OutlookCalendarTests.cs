@@ -31,13 +31,10 @@ public class OutlookCalendarTests
         using var host = TestHost.Load(typeof(OutlookCalendarPlugin).Assembly);
         var timeline = (OutlookCalendarTimeline)host.Timelines.Create(TypeName, TypeName);
         timeline.OutlookCalendars = [new OutlookCalendar { Name = "Calendar", OutlookCalendarId = "00AB" }];
-        var loaded = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
 
-        host.Timelines.DayViewLoaders[TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
-            new DateTime(2026, 5, 11), new DateTime(2026, 5, 12), (results, error) => loaded.SetResult((results, error)));
+        var (result, error) = TestHost.DayView(host, timeline, new DateTime(2026, 5, 11));
 
-        var (results, error) = loaded.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result;
-        Assert.Null(results[timeline]);
+        Assert.Null(result);
         Assert.NotNull(error);
     }
 

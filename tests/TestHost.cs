@@ -1,5 +1,7 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace PluginTests;
@@ -22,5 +24,14 @@ public static class TestHost
             loader.Load(assembly);
         }
         return loader;
+    }
+
+    /// <summary>Loads a day of a timeline through the day-view loader registered for its type, as the host's day view does.</summary>
+    public static (DayViewLoadResult Result, Exception Error) DayView(PluginLoader host, Timeline timeline, DateTime day)
+    {
+        var loaded = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
+        host.Timelines.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, day, day.AddDays(1),
+            (results, error) => loaded.SetResult((results[timeline], error)));
+        return loaded.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result;
     }
 }
