@@ -1,6 +1,5 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;

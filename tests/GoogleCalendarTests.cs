@@ -1,6 +1,5 @@
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;

@@ -1,6 +1,5 @@
 using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 
