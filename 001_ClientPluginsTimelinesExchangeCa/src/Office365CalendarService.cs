@@ -43,10 +43,7 @@ public class Office365CalendarService(
         await AuthenticateIfNeeded(CancellationToken.None, timeline).ConfigureAwait(false);
         var calendars = await _dataAccessApi.GetCalendars(_globCredentials.AccessToken).ConfigureAwait(false);
 
-        var selectedCalendarIds = timeline?.SelectedCalendars;
-        var selectedCalendars = !EnumerableHelper.IsNullOrEmpty(selectedCalendarIds)
-            ? calendars.Where(c => selectedCalendarIds!.Contains(c.Id)).ToList()
-            : calendars.Where(c => c.IsDefault).ToList();
+        var selectedCalendars = SelectCalendars(calendars, timeline?.SelectedCalendars).ToList();
 
         foreach (var calendar in selectedCalendars)
         {
@@ -161,12 +158,9 @@ public class Office365CalendarService(
         var calendars = await _dataAccessApi.GetCalendars(credentials.AccessToken).ConfigureAwait(false);
 
         var selectedCalendarIds = JsonNode.Parse(config)?["SelectedCalendars"]?.Deserialize<string[]>();
-        var selectedCalendars = !EnumerableHelper.IsNullOrEmpty(selectedCalendarIds)
-            ? calendars.Where(c => selectedCalendarIds!.Contains(c.Id))
-            : calendars.Where(c => c.IsDefault);
 
         var appointments = new List<CalendarAppointment>();
-        foreach (var calendar in selectedCalendars)
+        foreach (var calendar in SelectCalendars(calendars, selectedCalendarIds))
         {
             await foreach (var item in _dataAccessApi
                 .GetCalendarItemsForCalendar(credentials.AccessToken, calendar.Id, fromUtc, toUtc)
@@ -178,4 +172,10 @@ public class Office365CalendarService(
 
         return appointments.ToArray();
     }
+
+    // The selected calendars, or the default calendar when none are selected.
+    private static IEnumerable<Office365CalendarData> SelectCalendars(Office365CalendarData[] calendars, string[]? selectedCalendarIds) =>
+        !EnumerableHelper.IsNullOrEmpty(selectedCalendarIds)
+            ? calendars.Where(c => selectedCalendarIds!.Contains(c.Id))
+            : calendars.Where(c => c.IsDefault);
 }
