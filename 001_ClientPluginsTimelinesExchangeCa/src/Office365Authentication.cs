@@ -57,7 +57,7 @@ public class Office365Authentication(Office365Credentials globalCredentials)
             publicClientApplication.UserTokenCache.SetAfterAccess(this.AfterAccessNotification);
 
             var result = await publicClientApplication.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
-                .ExecuteAsync();
+                .ExecuteAsync(cancellationToken);
 
             globalCredentials.SetGlobalCredentials(result, tokenCacheFormatAdalV3, serializedTokenCacheFormat);
             publicClientApplication = null;
@@ -67,6 +67,7 @@ public class Office365Authentication(Office365Credentials globalCredentials)
             if (e is not MsalUiRequiredException)
             {
                 ApplicationLog.WriteError(e);
+                throw;
             }
             else
             {

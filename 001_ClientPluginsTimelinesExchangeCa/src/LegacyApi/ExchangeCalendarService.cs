@@ -11,7 +11,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 
         public static IEnumerable<Exchange365WS.CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            var url = Environment.GetEnvironmentVariable(EwsUrlVariable) ?? "http://mail.oblatix.com:80/EWS/Exchange.asmx";
+            var url = Environment.GetEnvironmentVariable(EwsUrlVariable) ?? "https://mail.oblatix.com/EWS/Exchange.asmx";
             var httpbinding = new BasicHttpBinding();
             httpbinding.Security.Mode = BasicHttpSecurityMode.Transport;
             httpbinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
@@ -37,7 +37,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             request.Item = calendarView;
             request.ParentFolderIds = new Exchange365WS.DistinguishedFolderIdType[] { new Exchange365WS.DistinguishedFolderIdType() };
             ((Exchange365WS.DistinguishedFolderIdType)request.ParentFolderIds[0]).Id = Exchange365WS.DistinguishedFolderIdNameType.calendar;
-            var res = Client.FindItem(new Exchange365WS.FindItemRequest(null, null, null, null, Exchange365WS.DateTimePrecisionType.Seconds, null, request));
+            Exchange365WS.FindItemResponse res;
+            try
+            {
+                res = Client.FindItem(new Exchange365WS.FindItemRequest(null, null, null, null, Exchange365WS.DateTimePrecisionType.Seconds, null, request));
+            }
+            finally
+            {
+                if (Client.State == CommunicationState.Faulted)
+                    Client.Abort();
+                else
+                    Client.Close();
+            }
             if (res.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != Exchange365WS.ResponseClassType.Success)
                 throw new Exception(string.Format("FindItem Query Failed: code: {0}, text: {1}", res.FindItemResponse1.ResponseMessages.Items[0].ResponseCode, res.FindItemResponse1.ResponseMessages.Items[0].MessageText));
             

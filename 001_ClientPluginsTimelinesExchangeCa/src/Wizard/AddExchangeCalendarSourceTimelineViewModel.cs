@@ -344,10 +344,11 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
     protected override void OnCancel()
     {
-        if (this.cancellationTokenSource != null)
+        var cancellationTokenSource = this.cancellationTokenSource;
+        if (cancellationTokenSource != null)
         {
-            this.cancellationTokenSource.Cancel();
-            this.cancellationTokenSource.Dispose();
+            cancellationTokenSource.Cancel();
+            cancellationTokenSource.Dispose();
 
             OnCloseRequested(MessageButtons.Cancel);
         }
