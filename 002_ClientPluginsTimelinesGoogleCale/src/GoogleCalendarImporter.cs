@@ -44,8 +44,8 @@ public class GoogleCalendarImporter
                 var group = createGroup();
                 group.Color = a.Color;
                 group.SourceId = a.Id;
-                group.DisplayKey = group.DisplayName;
                 group.DisplayName = a.Title;
+                group.DisplayKey = group.DisplayName;
 
                 return a.CalendarEvents
                    .Where(

@@ -184,7 +184,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     base.State.EditedTimeline.DisplayName)
                       ? Translation.Current["MTGCalendar"]
                 : base.State.EditedTimeline.DisplayName;
-                await LoadCalendarList();
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             AuthorizeCommand.CanExecute = isNewTimeline;
@@ -196,6 +203,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 try
                 {
+                    _error = null;
                     IsRefreshing = true;
                     ShowCancelButton = true;
                     _cancellationTokenSource = new CancellationTokenSource();
@@ -218,13 +226,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 _cancellationTokenSource = null;
             }
 
-            try
+            if (_credential != null)
             {
-                await LoadCalendarList();
-            }
-            catch (Exception ex)
-            {
-                Error = ex;
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             OnPropertyChanged(
@@ -299,7 +310,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(
                 5.0);
             GoogleCalendarListItem[] array =
-                CalendarList.Where(
+                (CalendarList ?? []).Where(
                     u => u.IsChecked).ToArray();
             if (!array.Any())
             {
