@@ -163,8 +163,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 foreach (dynamic category in groupsIEnumerable)
                 {
                     group = getNewGroup();
-                    group.Color = OutlookGroups.MapOutlookColorToColor(
-                        (Int32) category.GetType().InvokeMember("Color", BindingFlags.GetProperty, null, category, null));
+                    var categoryColor = (Int32) category.GetType().InvokeMember("Color", BindingFlags.GetProperty, null, category, null);
+                    if (categoryColor != -1) // -1: the category has no colour; its group keeps the default one
+                        group.Color = OutlookGroups.MapOutlookColorToColor(categoryColor);
                     group.DisplayName = category.GetType()
                         .InvokeMember("Name", BindingFlags.GetProperty, null, category, null).ToString();
                     group.SourceId = group.DisplayName;
@@ -301,6 +302,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     currentEvent = restrictedItems.GetNext();
                 }
 
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(restrictedItems);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(calendarItems);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(calendarFolder);
             }
