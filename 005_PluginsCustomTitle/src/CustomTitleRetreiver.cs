@@ -356,7 +356,7 @@ namespace Plugins.CustomTitle
                     }
                 });
                 return fileContents
-                    .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                    .Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
                     .Where(x => !x.StartsWith("#")) // Comment
                     .Where(x => x.IndexOf('\t') > 0)
                     .Select(x =>
