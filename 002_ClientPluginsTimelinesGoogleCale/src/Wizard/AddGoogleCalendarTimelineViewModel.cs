@@ -345,10 +345,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         protected override void OnCancel()
         {
-            if (_cancellationTokenSource == null)
+            var cancellationTokenSource = _cancellationTokenSource;
+            if (cancellationTokenSource == null)
                 return;
-            _cancellationTokenSource.Cancel();
-            _cancellationTokenSource.Dispose();
+            cancellationTokenSource.Cancel();
+            cancellationTokenSource.Dispose();
             base.OnCloseRequested(
                 MessageButtons.Cancel);
         }
