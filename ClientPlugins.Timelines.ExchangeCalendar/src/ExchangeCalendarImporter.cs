@@ -38,10 +38,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             }
             else if (timeline.AccessToken != null)
             {
-                var calendarsWithItemsTask = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
+                var calendarsWithItems = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
 
                 var timezone = office365CalenderService.GetTimezoneSetting(timeline).Result;
-                return GetActivities(getNewActivity, getNewGroup, calendarsWithItemsTask, from, to, dayStartShift, timezone, timeline.SelectedCalendars.IsNullOrEmpty());
+                return GetActivities(getNewActivity, getNewGroup, calendarsWithItems, from, to, dayStartShift, timezone, timeline.SelectedCalendars.IsNullOrEmpty());
             }
 
             throw new Exception("Unknown timeline type");
@@ -55,13 +55,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timezoneSetting.TimeZone);
             var activities = new List<Activity>();
 
-            var calendarSets = calendarWithItems;
-            
-            for (int i = 0; i < calendarSets.Length; i++)
+            for (int i = 0; i < calendarWithItems.Length; i++)
             {
-                var calendarSet = calendarSets[i];
+                var calendarSet = calendarWithItems[i];
 
-                var activity = getDefaultCalendar ? getNewGroup.Invoke().GetDeaultGroup() : getNewGroup.Invoke().SetCalendarData(calendarSet.CalendarData.Name, calendarSet.CalendarData.Color);
+                var group = getDefaultCalendar ? getNewGroup.Invoke().GetDeaultGroup() : getNewGroup.Invoke().SetCalendarData(calendarSet.CalendarData.Name, calendarSet.CalendarData.Color);
                 var calendarItems = calendarSet.Items;
 
                 for (int j = 0; j < calendarItems.Length; j++)
@@ -91,7 +89,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     newActivity.SourceId = calendarItem.Id;
                     var subject = calendarItem.Subject;
                     newActivity.DisplayName = $"{subject}{(string.IsNullOrEmpty(calendarItem.Location?.DisplayName)?"":$" ({calendarItem.Location.DisplayName})")}{(calendarItem.Categories == null || calendarItem.Categories.Count <= 0 ? "" : $" [{string.Join(", ", calendarItem.Categories)}]")}";
-                    var itemSubject = subject;
                     if (calendarItem.IsAllDay)
                     {
                         newActivity.StartTime = from;
@@ -104,9 +101,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         newActivity.StartTime=times.StartTime;
                         newActivity.EndTime=times.EndTime;
                     }
-                    newActivity.Group = activity;
-                    newActivity.TooltipDescription = newActivity.DisplayName.GetPluginTooltipDescription(itemSubject);
-                    newActivity.DetailsDescription = newActivity.DisplayName.GetPluginDetailsDescription(itemSubject);
+                    newActivity.Group = group;
+                    newActivity.TooltipDescription = newActivity.DisplayName.GetPluginTooltipDescription(subject);
+                    newActivity.DetailsDescription = newActivity.DisplayName.GetPluginDetailsDescription(subject);
                     
                     activities.Add(newActivity);
                 }

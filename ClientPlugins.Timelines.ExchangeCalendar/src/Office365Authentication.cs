@@ -15,7 +15,7 @@ public class Office365Authentication(Office365Credentials globalCredentials)
 {
     private readonly Office365Credentials globalCredentials = globalCredentials;
 
-    private byte[]? tokenCacheFormatAdalV3;
+    private byte[]? serializedTokenCache;
 
     const string serializedTokenCacheFormat = "MsalV3";
 
@@ -31,14 +31,14 @@ public class Office365Authentication(Office365Credentials globalCredentials)
         var result = await publicClientApplication.AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
             .ExecuteAsync(cancellationToken);
 
-        globalCredentials.SetGlobalCredentials(result, tokenCacheFormatAdalV3, serializedTokenCacheFormat);
+        globalCredentials.SetGlobalCredentials(result, serializedTokenCache, serializedTokenCacheFormat);
     }
 
     public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
     {
         try
         {
-            tokenCacheFormatAdalV3 = globalCredentials.SerializedTokenCache;
+            serializedTokenCache = globalCredentials.SerializedTokenCache;
 
             if (shouldAuthenticate)
             {
@@ -59,7 +59,7 @@ public class Office365Authentication(Office365Credentials globalCredentials)
             var result = await publicClientApplication.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                 .ExecuteAsync(cancellationToken);
 
-            globalCredentials.SetGlobalCredentials(result, tokenCacheFormatAdalV3, serializedTokenCacheFormat);
+            globalCredentials.SetGlobalCredentials(result, serializedTokenCache, serializedTokenCacheFormat);
             publicClientApplication = null;
         }
         catch (Exception e)
@@ -78,11 +78,11 @@ public class Office365Authentication(Office365Credentials globalCredentials)
 
     void BeforeAccessNotification(TokenCacheNotificationArgs args)
     {
-        if (tokenCacheFormatAdalV3 != null)
+        if (serializedTokenCache != null)
         {
             try
             {
-                args.TokenCache.DeserializeMsalV3(tokenCacheFormatAdalV3);
+                args.TokenCache.DeserializeMsalV3(serializedTokenCache);
             }
             catch (Exception msalException)
             {
@@ -90,7 +90,7 @@ public class Office365Authentication(Office365Credentials globalCredentials)
 
                 try
                 {
-                    args.TokenCache.DeserializeAdalV3(tokenCacheFormatAdalV3);
+                    args.TokenCache.DeserializeAdalV3(serializedTokenCache);
                 }
                 catch (Exception adalException)
                 {
@@ -105,7 +105,7 @@ public class Office365Authentication(Office365Credentials globalCredentials)
         if (args.HasStateChanged)
         {
             // see https://aka.ms/msal.net/microsoft-identity-web/token-cache-serialization
-            tokenCacheFormatAdalV3 = args.TokenCache.SerializeMsalV3();
+            serializedTokenCache = args.TokenCache.SerializeMsalV3();
         }
     }
 }

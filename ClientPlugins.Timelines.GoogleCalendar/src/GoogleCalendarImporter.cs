@@ -34,7 +34,7 @@ public class GoogleCalendarImporter
             .GetCalendarEvents(timelineKey, from, to, calendarIds)
             .Result;
 
-        var calendarGroups = calendarEventGroups.SelectMany(
+        var activities = calendarEventGroups.SelectMany(
             a =>
             {
                 var dayStartShift = _globalAppSettings
@@ -57,8 +57,6 @@ public class GoogleCalendarImporter
                    .Select(
                         c =>
                         {
-                            var activityTitle = "";
-
                             var activity = createActivity();
                             activity.SourceId =
                                 $"{group.SourceId}_{c.Id}";
@@ -69,12 +67,12 @@ public class GoogleCalendarImporter
 
 
                             activity.Group = group;
-                            activityTitle = c.Description;
+                            var description = c.Description;
 
                             activity.DetailsDescription =
-                                activity.DisplayName.GetPluginDetailsDescription(activityTitle);
+                                activity.DisplayName.GetPluginDetailsDescription(description);
                             activity.TooltipDescription
-                                = activity.DisplayName.GetPluginTooltipDescription(activityTitle);
+                                = activity.DisplayName.GetPluginTooltipDescription(description);
 
                             if (c.IsAllDay)
                             {
@@ -84,7 +82,7 @@ public class GoogleCalendarImporter
                             }
                             else
                             {
-                                activity.StartTime = @from > c.StartTime.DateTime
+                                activity.StartTime = from > c.StartTime.DateTime
                                     ? from
                                     : c.StartTime.DateTime;
 
@@ -97,6 +95,6 @@ public class GoogleCalendarImporter
                         });
             });
 
-        return calendarGroups.ToArray();
+        return activities.ToArray();
     }
 }

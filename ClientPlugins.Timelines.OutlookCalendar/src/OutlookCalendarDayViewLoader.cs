@@ -40,8 +40,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             onLoadComplete(new[] { timeline }.ToDictionary(
                                 a => a,
                                 a => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(derivedTimeline.OutlookCalendars, derivedTimeline.UseCategories,
-                                    new Func<Group>(() => _timelineEntityFactory.Create<Group>(derivedTimeline)),
-                                    new Func<Activity>(() => _timelineEntityFactory.Create<Activity>(derivedTimeline)),
+                                    () => _timelineEntityFactory.Create<Group>(derivedTimeline),
+                                    () => _timelineEntityFactory.Create<Activity>(derivedTimeline),
                                     fromLocalTime, toLocalTime,
                                     _globalAppSettings.GetSnapshot(null, false).GetDayStartShift()),
                                     new Folder[0], null)), null);

@@ -229,7 +229,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         continue;
                     }
 
-                    var description = currentEvent.GetType()
+                    var subject = currentEvent.GetType()
                         .InvokeMember("Subject", BindingFlags.GetProperty, null, currentEvent, null).ToString();
 
                     var body = currentEvent.GetType()
@@ -241,7 +241,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     var activity = getNewActivity();
                     activity.SourceId = entryId;
-                    activity.DisplayName = description +
+                    activity.DisplayName = subject +
                                            (String.IsNullOrEmpty(location) ? "" : " (" + location + ")");
 
                     var categories =
@@ -253,18 +253,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     }
                     else
                     {
-                        var firstCategory = description;
-                        if (!groups.ContainsKey(firstCategory.ToLower()))
+                        if (!groups.ContainsKey(subject.ToLower()))
                         {
                             group = getNewGroup();
-                            group.DisplayName = firstCategory;
+                            group.DisplayName = subject;
                             group.DisplayKey = group.DisplayName;
-                            group.Color = RandomColorGenerator.GetRandomColor(firstCategory);
-                            group.SourceId = firstCategory;
-                            groups.Add(firstCategory.ToLower(), group);
+                            group.Color = RandomColorGenerator.GetRandomColor(subject);
+                            group.SourceId = subject;
+                            groups.Add(subject.ToLower(), group);
                         }
 
-                        activity.Group = groups[firstCategory.ToLower()];
+                        activity.Group = groups[subject.ToLower()];
                     }
 
                     activity.TooltipDescription =

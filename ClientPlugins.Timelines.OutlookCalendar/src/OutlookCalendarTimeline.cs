@@ -28,8 +28,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var useCategories = GetPropertyValueOrDefault<bool?>("UseCategories");
                 if (useCategories == null)
                 {
-                    var defaultValue = UseCategories = true;
-                    return defaultValue;
+                    return UseCategories = true;
                 }
 
                 return useCategories.Value;

@@ -23,9 +23,9 @@ namespace Plugins.Illustrator
         	try
 			{
                 illustratorApp = MarshalEx.GetActiveObject( RetreiveProductMajorPartString( application ) );
-                dynamic mildInfo = ReflectionDynamicWrapperExtension.AsDynamic( illustratorApp ).HelpOff;
-				int helpOn = (int)ReflectionDynamicWrapperExtension.AsDynamic( mildInfo ).HelpOn;
-				if ( helpOn == 0 )
+                dynamic documents = ReflectionDynamicWrapperExtension.AsDynamic( illustratorApp ).HelpOff;
+				int documentCount = (int)ReflectionDynamicWrapperExtension.AsDynamic( documents ).HelpOn;
+				if ( documentCount == 0 )
 				{
                     return null;
                 }

@@ -23,7 +23,7 @@ namespace Plugins.MsProject
 	public class MsProjectRetriever : DocumentRetreiverBase
 	{
 		private readonly Dictionary<string, DocumentInfo> _documentCache = new Dictionary<string, DocumentInfo>();
-		private const uint RpcCantTransmitCall = 2147549450u;
+		private const uint RpcServerCallRetryLater = 2147549450u;
 
 		protected override bool CheckForProcess(ApplicationInfo application)
 		{
@@ -34,11 +34,11 @@ namespace Plugins.MsProject
 		{
 			try
 			{
-				DocumentInfo document = GetProjectApplication();
+				DocumentInfo document = GetProjectDocument();
 				_documentCache[application.ProcessName] = document;
 				return document;
 			}
-			catch (System.Exception ex) when (GetComErrorCode(ex) == RpcCantTransmitCall)
+			catch (System.Exception ex) when (GetComErrorCode(ex) == RpcServerCallRetryLater)
 			{
 				// Project is busy: answer the last known document
 				return _documentCache.GetValueOrDefault(application.ProcessName);
@@ -57,7 +57,7 @@ namespace Plugins.MsProject
 			return comException == null ? null : unchecked((uint)comException.ErrorCode);
 		}
 
-		DocumentInfo GetProjectApplication()
+		DocumentInfo GetProjectDocument()
 		{
 			dynamic applicationRef = null;
 			try
@@ -69,12 +69,12 @@ namespace Plugins.MsProject
 				{
 					return null;
 				}
-				DocumentInfo application = new DocumentInfo();
-				application.DocumentGroupName = Path.GetDirectoryName(fullName);
-				application.DocumentName = fullName;
-				application.DocumentType = "mpp";
+				DocumentInfo document = new DocumentInfo();
+				document.DocumentGroupName = Path.GetDirectoryName(fullName);
+				document.DocumentName = fullName;
+				document.DocumentType = "mpp";
 
-				return application;
+				return document;
 			}
 			finally
 			{

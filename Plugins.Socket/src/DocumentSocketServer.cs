@@ -10,14 +10,14 @@ namespace Plugins.Socket
 		// Listens on this machine only, at ws://127.0.0.1:9350/ (service path "/"), for the browser extensions' messages.
 		private void CreateWebsocketServer()
 		{
-			if (myWebSocket != null && myWebSocket.IsListening)
+			if (_webSocketServer != null && _webSocketServer.IsListening)
 				return;
 
 			try
 			{
-				myWebSocket = new WebSocketServer(IPAddress.Loopback, _port);
-				myWebSocket.AddWebSocketService<DocumentExtension>("/");
-				myWebSocket.Start();
+				_webSocketServer = new WebSocketServer(IPAddress.Loopback, _port);
+				_webSocketServer.AddWebSocketService<DocumentExtension>("/");
+				_webSocketServer.Start();
 			}
 			catch (Exception ex)
 			{

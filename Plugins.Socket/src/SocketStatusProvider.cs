@@ -9,10 +9,10 @@ namespace Plugins.Socket
 	{
 		public ApplicationStatus? GetApplicationStatus(ActiveProcess process, IntPtr windowHandle)
 		{
-			bool? documentInfo = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
-			if (documentInfo != null)
+			bool? isPrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
+			if (isPrivate != null)
 			{
-				return documentInfo == true ? ApplicationStatus.IncognitoBrowser : ApplicationStatus.Active;
+				return isPrivate == true ? ApplicationStatus.IncognitoBrowser : ApplicationStatus.Active;
 			}
 			else
 			{

@@ -16,10 +16,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             httpbinding.Security.Mode = BasicHttpSecurityMode.Transport;
             httpbinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
             var ea = new EndpointAddress(new Uri(url));
-            var Client = new Exchange365WS.ExchangeServicePortTypeClient(httpbinding, ea);
+            var client = new Exchange365WS.ExchangeServicePortTypeClient(httpbinding, ea);
 
-            Client.ClientCredentials.UserName.UserName = username;
-            Client.ClientCredentials.UserName.Password = password;
+            client.ClientCredentials.UserName.UserName = username;
+            client.ClientCredentials.UserName.Password = password;
             var calendarView = new Exchange365WS.CalendarViewType {
                 StartDate = from,
                 EndDate = to,
@@ -40,14 +40,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             Exchange365WS.FindItemResponse res;
             try
             {
-                res = Client.FindItem(new Exchange365WS.FindItemRequest(null, null, null, null, Exchange365WS.DateTimePrecisionType.Seconds, null, request));
+                res = client.FindItem(new Exchange365WS.FindItemRequest(null, null, null, null, Exchange365WS.DateTimePrecisionType.Seconds, null, request));
             }
             finally
             {
-                if (Client.State == CommunicationState.Faulted)
-                    Client.Abort();
+                if (client.State == CommunicationState.Faulted)
+                    client.Abort();
                 else
-                    Client.Close();
+                    client.Close();
             }
             if (res.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != Exchange365WS.ResponseClassType.Success)
                 throw new Exception(string.Format("FindItem Query Failed: code: {0}, text: {1}", res.FindItemResponse1.ResponseMessages.Items[0].ResponseCode, res.FindItemResponse1.ResponseMessages.Items[0].MessageText));

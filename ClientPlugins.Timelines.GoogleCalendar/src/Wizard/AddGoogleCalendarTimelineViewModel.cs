@@ -309,10 +309,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             googleCalendarTimeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["DefaultTimelineName"];
             googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(
                 5.0);
-            GoogleCalendarListItem[] array =
+            GoogleCalendarListItem[] selectedCalendars =
                 (CalendarList ?? []).Where(
                     u => u.IsChecked).ToArray();
-            if (!array.Any())
+            if (!selectedCalendars.Any())
             {
                 Error = new ArgumentException(
                     "Please select at least one calendar.");
@@ -320,7 +320,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 return false;
             }
 
-            googleCalendarTimeline.CalendarsToShow = array.Select(
+            googleCalendarTimeline.CalendarsToShow = selectedCalendars.Select(
                 u => u.Id).ToArray();
             if (base.State.EditedTimeline == null)
                 base.State.AddTimeline(googleCalendarTimeline);
