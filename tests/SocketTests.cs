@@ -35,20 +35,28 @@ public class SocketTests(SocketHostFixture fixture)
         host.GetApplicationStatuses(new ActiveProcess { ProcessName = process, ProcessId = processId }).ToArray();
 
     // Sends the messages on one connection as the browser extension does, then a marker, and waits for the marker.
+    // The WebSocket library drops a connection whose messages come in while it still opens it (it calls
+    // Delegate.BeginInvoke, which .NET doesn't support), so a batch whose marker isn't seen goes again on a new connection.
     private async Task Send(params BrowserMessage[] messages)
     {
         var marker = NewProcessId();
-        using var client = new ClientWebSocket();
-        await client.ConnectAsync(new Uri("ws://127.0.0.1:9350/"), CancellationToken.None);
-        foreach (var message in messages.Append(new BrowserMessage { ProcessId = marker, IsPrivate = false }))
+        for (var attempt = 0; attempt < 10 && Statuses(null, marker).Length == 0; attempt++)
         {
-            await client.SendAsync(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message)), WebSocketMessageType.Text, true, CancellationToken.None);
+            using var client = new ClientWebSocket();
+            await client.ConnectAsync(new Uri("ws://127.0.0.1:9350/"), CancellationToken.None);
+            foreach (var message in messages.Append(new BrowserMessage { ProcessId = marker, IsPrivate = false }))
+            {
+                await client.SendAsync(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message)), WebSocketMessageType.Text, true, CancellationToken.None);
+            }
+            for (var i = 0; i < 40 && Statuses(null, marker).Length == 0; i++)
+            {
+                await Task.Delay(50);
+            }
+            if (Statuses(null, marker).Length > 0)
+            {
+                await client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+            }
         }
-        for (var i = 0; i < 100 && Statuses(null, marker).Length == 0; i++)
-        {
-            await Task.Delay(50);
-        }
-        await client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
     }
 
     [Fact]
